@@ -13,7 +13,9 @@ using System.Windows.Forms;
 
 class Launcher : Form
 {
-    private static readonly string[] BASES = new string[] {
+    private static readonly string[] BASES = Environment.GetEnvironmentVariable("LAUNCHER_BASES") != null
+        ? Environment.GetEnvironmentVariable("LAUNCHER_BASES").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+        : new string[] {
         "https://updates.example/downloads/",
         "https://mirror.example/downloads/"
     };
