@@ -55,9 +55,9 @@ class Launcher : Form
                     updated = current.Replace(updated, "${1}" + values[i,1]);
                 else
                 {
-                    Match options = Regex.Match(updated, "\"options\"\\s*:\\s*\\{");
+                    Match options = Regex.Match(updated, "\"options\"\\s*:\\s*\\{(?=(\\s*\\})?)");
                     if (options.Success)
-                        updated = updated.Insert(options.Index + options.Length, "\n        \"" + values[i,0] + "\": " + values[i,1] + ",");
+                        updated = updated.Insert(options.Index + options.Length, "\n        \"" + values[i,0] + "\": " + values[i,1] + (options.Groups[1].Success ? "" : ","));
                 }
             }
             if (updated != raw)
