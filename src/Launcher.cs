@@ -236,7 +236,7 @@ class Launcher : Form
         return File.Exists(f) ? File.ReadAllText(f).Trim() : "0";
     }
 
-    private static string J(string json, string key)
+    private static string JsonString(string json, string key)
     {
         Match m = Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"([^\"]*)\"");
         return m.Success ? m.Groups[1].Value : null;
@@ -289,7 +289,7 @@ class Launcher : Form
                 catch (Exception ex) { last = ex; }
             }
             if (json == null) throw last ?? new Exception("sem conexao");
-            string ver = J(json, "version"), patch = J(json, "patch"), sum = J(json, "sha256");
+            string ver = JsonString(json, "version"), patch = JsonString(json, "patch"), sum = JsonString(json, "sha256");
             if (ver != null && patch != null && ver != LocalVersion())
             {
                 Status("Baixando atualizacao " + ver + "...");
