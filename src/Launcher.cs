@@ -319,16 +319,16 @@ class Launcher : Form
                 string clientDir = Path.Combine(Dir, "client");
                 using (ZipArchive zip = ZipFile.OpenRead(tmp))
                 {
-                    int done_n = 0, total = zip.Entries.Count;
+                    int doneCount = 0, total = zip.Entries.Count;
                     foreach (ZipArchiveEntry e in zip.Entries)
                     {
-                        done_n++;
+                        doneCount++;
                         string dest = Path.GetFullPath(Path.Combine(clientDir, e.FullName));
                         if (!dest.StartsWith(Path.GetFullPath(clientDir), StringComparison.OrdinalIgnoreCase)) continue;
                         if (e.FullName.EndsWith("/")) { Directory.CreateDirectory(dest); continue; }
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
                         e.ExtractToFile(dest, true);
-                        int p = total == 0 ? 100 : (done_n * 100 / total);
+                        int p = total == 0 ? 100 : (doneCount * 100 / total);
                         Ui(delegate { bar.Value = p; });
                     }
                 }
