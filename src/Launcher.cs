@@ -40,8 +40,7 @@ class Launcher : Form
             }
             if (!File.Exists(json)) return;
             string raw = File.ReadAllText(json);
-            string updated = raw;
-            updated = Regex.Replace(updated, "(\"loginEmailAddress\"\\s*:\\s*)\"test@gmail\\.com\"", "${1}\"\"");
+            string updated = Regex.Replace(raw, "(\"loginEmailAddress\"\\s*:\\s*)\"test@gmail\\.com\"", "${1}\"\"");
             string[,] values = new string[,] {
                 {"soundMasterVolume","63"}, {"soundMasterVolumeOld","63"}, {"soundMusicVolume","68"},
                 {"soundAnthemEnabled","true"}, {"soundAmbienceVolume","72"}, {"soundItemsVolume","71"},
@@ -263,7 +262,7 @@ class Launcher : Form
         Shown += delegate
         {
             FixIcon();
-            new Thread(new ThreadStart(this.Work)) { IsBackground = true }.Start();
+            new Thread(Work) { IsBackground = true }.Start();
         };
     }
 
