@@ -116,14 +116,14 @@ class Launcher : Form
                 };
                 foreach (Environment.SpecialFolder root in roots)
                 {
-                    string folderName;
-                    try { folderName = Environment.GetFolderPath(root); } catch { continue; }
-                    if (string.IsNullOrEmpty(folderName)) continue;
+                    string folderPath;
+                    try { folderPath = Environment.GetFolderPath(root); } catch { continue; }
+                    if (string.IsNullOrEmpty(folderPath)) continue;
                     string[,] shortcutPairs = new string[,] {
-                        {Path.Combine(folderName, "Midetec.lnk"), Path.Combine(folderName, "ElreFen.lnk")},
-                        {Path.Combine(folderName, "Midetec\\Midetec.lnk"), Path.Combine(folderName, "ElreFen\\ElreFen.lnk")},
-                        {Path.Combine(folderName, "ElreFen.lnk"), Path.Combine(folderName, "ElreFen.lnk")},
-                        {Path.Combine(folderName, "ElreFen\\ElreFen.lnk"), Path.Combine(folderName, "ElreFen\\ElreFen.lnk")}
+                        {Path.Combine(folderPath, "Midetec.lnk"), Path.Combine(folderPath, "ElreFen.lnk")},
+                        {Path.Combine(folderPath, "Midetec\\Midetec.lnk"), Path.Combine(folderPath, "ElreFen\\ElreFen.lnk")},
+                        {Path.Combine(folderPath, "ElreFen.lnk"), Path.Combine(folderPath, "ElreFen.lnk")},
+                        {Path.Combine(folderPath, "ElreFen\\ElreFen.lnk"), Path.Combine(folderPath, "ElreFen\\ElreFen.lnk")}
                     };
                     for (int si = 0; si < shortcutPairs.GetLength(0); si++)
                     {
@@ -145,9 +145,9 @@ class Launcher : Form
                                 Com(sc, "Description", System.Reflection.BindingFlags.SetProperty, "ElreFen");
                                 Com(sc, "Save", System.Reflection.BindingFlags.InvokeMethod);
                                 string oldDir = Path.GetDirectoryName(oldPath);
-                                bool oldIsInsideTargetFolder = !string.Equals(oldDir, folderName, StringComparison.OrdinalIgnoreCase);
+                                bool oldIsInSubfolder = !string.Equals(oldDir, folderPath, StringComparison.OrdinalIgnoreCase);
                                 string oldUninstall = Path.Combine(oldDir, "Desinstalar.lnk");
-                                if (oldIsInsideTargetFolder && File.Exists(oldUninstall))
+                                if (oldIsInSubfolder && File.Exists(oldUninstall))
                                 {
                                     try
                                     {
@@ -157,7 +157,7 @@ class Launcher : Form
                                     catch { }
                                 }
                                 File.Delete(oldPath);
-                                if (oldIsInsideTargetFolder)
+                                if (oldIsInSubfolder)
                                 {
                                     try { Directory.Delete(oldDir); } catch { }
                                 }
